@@ -133,7 +133,7 @@ namespace ZenvoVo.UI.Services
             {
                 case "CallMode": return "CallMeeting";
                 case "LivingMode": return "LiveStream";
-                case "AVideoMode": return "MovieTrans";
+                case "AVideoMode": return "MovieTranslation";
                 case "ListenTranMode": return "ListenTran";
                 default: return "CallMeeting";
             }

@@ -172,12 +172,12 @@ namespace ZenvoVo.UI.Services
                     BaseFont bfChinese = BaseFont.CreateFont(cnFontPath, BaseFont.IDENTITY_H, BaseFont.EMBEDDED);
 
                     var fontTitle = new iTextSharp.text.Font(bfChinese, 18, iTextSharp.text.Font.BOLD);
-                    var fontSubTitle = new iTextSharp.text.Font(bfChinese, 10, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.GRAY);
+                    var fontSubTitle = new iTextSharp.text.Font(bfChinese, 10, iTextSharp.text.Font.NORMAL, new iTextSharp.text.BaseColor(128,128,128));
                     var fontH1 = new iTextSharp.text.Font(bfChinese, 16, iTextSharp.text.Font.BOLD);
                     var fontH2 = new iTextSharp.text.Font(bfChinese, 14, iTextSharp.text.Font.BOLD);
-                    var fontH3 = new iTextSharp.text.Font(bfChinese, 12, iTextSharp.text.Font.BOLD, iTextSharp.text.BaseColor.DARK_GRAY);
+                    var fontH3 = new iTextSharp.text.Font(bfChinese, 12, iTextSharp.text.Font.BOLD, new iTextSharp.text.BaseColor(64,64,64));
                     var fontNormal = new iTextSharp.text.Font(bfChinese, 11, iTextSharp.text.Font.NORMAL);
-                    var fontItalic = new iTextSharp.text.Font(bfChinese, 11, iTextSharp.text.Font.ITALIC, iTextSharp.text.BaseColor.DARK_GRAY);
+                    var fontItalic = new iTextSharp.text.Font(bfChinese, 11, iTextSharp.text.Font.ITALIC, new iTextSharp.text.BaseColor(64,64,64));
 
                     // 添加标题
                     doc.Add(new iTextSharp.text.Paragraph(record.Title, fontTitle) { Alignment = iTextSharp.text.Element.ALIGN_CENTER });
@@ -185,7 +185,7 @@ namespace ZenvoVo.UI.Services
 
                     // 添加生成时间与语言信息副标题及分隔线
                     doc.Add(new iTextSharp.text.Paragraph($"{LanguageService.GetString("Doc_GenTime")}: {record.FormattedDate} | {record.LanguageTag}", fontSubTitle) { Alignment = iTextSharp.text.Element.ALIGN_RIGHT });
-                    doc.Add(new iTextSharp.text.Chunk(new iTextSharp.text.pdf.draw.LineSeparator(0.5f, 100f, iTextSharp.text.BaseColor.LIGHT_GRAY, iTextSharp.text.Element.ALIGN_CENTER, -2f)));
+                    doc.Add(new iTextSharp.text.Chunk(new iTextSharp.text.pdf.draw.LineSeparator(0.5f, 100f, new iTextSharp.text.BaseColor(192,192,192), iTextSharp.text.Element.ALIGN_CENTER, -2f)));
                     doc.Add(new iTextSharp.text.Paragraph("\n"));
 
                     // Markdown 解析方案
@@ -407,16 +407,16 @@ namespace ZenvoVo.UI.Services
                     BaseFont bfChinese = BaseFont.CreateFont(cnFontPath, BaseFont.IDENTITY_H, BaseFont.EMBEDDED);
 
                     var fontTitle = new iTextSharp.text.Font(bfChinese, 16, iTextSharp.text.Font.BOLD);
-                    var fontSubTitle = new iTextSharp.text.Font(bfChinese, 10, iTextSharp.text.Font.NORMAL, iTextSharp.text.BaseColor.GRAY);
+                    var fontSubTitle = new iTextSharp.text.Font(bfChinese, 10, iTextSharp.text.Font.NORMAL, new iTextSharp.text.BaseColor(128,128,128));
                     // RGB 24,144,255 sets the speaker-line color in the PDF only; the Word export
                     // uses plain bold.
                     var fontSpeaker = new iTextSharp.text.Font(bfChinese, 11, iTextSharp.text.Font.BOLD, new iTextSharp.text.BaseColor(24, 144, 255)); // Brand Color
                     var fontContent = new iTextSharp.text.Font(bfChinese, 11, iTextSharp.text.Font.NORMAL);
-                    var fontTranslated = new iTextSharp.text.Font(bfChinese, 11, iTextSharp.text.Font.ITALIC, iTextSharp.text.BaseColor.DARK_GRAY);
+                    var fontTranslated = new iTextSharp.text.Font(bfChinese, 11, iTextSharp.text.Font.ITALIC, new iTextSharp.text.BaseColor(64,64,64));
 
                     doc.Add(new iTextSharp.text.Paragraph(LanguageService.GetString("Doc_RecordTitle") + record.Title, fontTitle) { Alignment = iTextSharp.text.Element.ALIGN_CENTER, SpacingAfter = 10 });
                     doc.Add(new iTextSharp.text.Paragraph($"{LanguageService.GetString("Doc_Time")}: {record.FormattedTime}", fontSubTitle) { Alignment = iTextSharp.text.Element.ALIGN_RIGHT, SpacingAfter = 10 });
-                    doc.Add(new iTextSharp.text.Chunk(new iTextSharp.text.pdf.draw.LineSeparator(0.5f, 100f, iTextSharp.text.BaseColor.LIGHT_GRAY, iTextSharp.text.Element.ALIGN_CENTER, -2f)));
+                    doc.Add(new iTextSharp.text.Chunk(new iTextSharp.text.pdf.draw.LineSeparator(0.5f, 100f, new iTextSharp.text.BaseColor(192,192,192), iTextSharp.text.Element.ALIGN_CENTER, -2f)));
                     doc.Add(new iTextSharp.text.Paragraph("\n"));
 
                     if (record.Messages != null)

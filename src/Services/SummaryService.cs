@@ -151,7 +151,7 @@ namespace ZenvoVo.UI.Services
             for (int i = 0; i < sorted.Count; i++)
             {
                 var record = sorted[i];
-                sb.AppendLine($"--- 浼氳\uE185鐗囨\uE18C {i + 1}: {record.Title} ({record.FormattedTime}) ---");
+                sb.AppendLine($"--- 会议片段 {i + 1}: {record.Title} ({record.FormattedTime}) ---");
                 
                 // Messages are loaded one record at a time; a record that fails to load still gets
                 // its heading but no text.

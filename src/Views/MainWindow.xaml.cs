@@ -90,6 +90,7 @@ namespace ZenvoVo.UI.Views
             InitializeComponent();
             ApplyDynamicIcon(); // 应用动态图标
             UpdateTopLeftLogo(); // 动态更新顶栏 Logo
+            InitializeTrayIcon();
             ZenvoVo.UI.Services.LanguageService.LanguageChanged += UpdateTopLeftLogo;
             
             Loaded += MainWindow_Loaded;

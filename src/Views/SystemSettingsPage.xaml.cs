@@ -64,6 +64,11 @@ public partial class SystemSettingsPage : UserControl
             SelectFwFileGrid.Visibility = Visibility.Collapsed;
         if (StartUpgradeActionGrid != null)
             StartUpgradeActionGrid.Visibility = Visibility.Collapsed;
+
+        _deviceCheckTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(3) };
+        _deviceCheckTimer.Tick += DeviceCheckTimer_Tick;
+        _deviceCheckTimer.Tick += (s, e) => CheckRecoveryModeAsync();
+        _deviceCheckTimer.Start();
     }
 
     private void SystemSettingsPage_Unloaded(object sender, RoutedEventArgs e)
@@ -549,7 +554,7 @@ public partial class SystemSettingsPage : UserControl
     {
         try
         {
-            var radio = InTheHand.Net.Bluetooth.BluetoothRadio.PrimaryRadio;
+            var radio = InTheHand.Net.Bluetooth.BluetoothRadio.Default;
             if (radio == null || radio.Mode == InTheHand.Net.Bluetooth.RadioMode.PowerOff)
             {
                 string btReqStr = LanguageService.GetString("Msg_Fw_BluetoothRequired") ?? "未检测到可用的蓝牙设备，或蓝牙未开启，请先开启电脑蓝牙后再试！";
