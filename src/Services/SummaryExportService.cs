@@ -44,7 +44,7 @@ namespace ZenvoVo.UI.Services
                     {
                         var trimmed = line.Trim();
                         // Determine if it is a list item
-                        bool isListItem = trimmed.StartsWith("- ") || trimmed.StartsWith("* ");
+                        bool isListItem = (trimmed.StartsWith("- ") || trimmed.StartsWith("* ")) && !Regex.IsMatch(trimmed, @"^- \[[ xX]\]");
                         
                         // Consecutive bullet lines are collected into one list object. It is
                         // written out when the first non-bullet line arrives, so it lands before
@@ -196,7 +196,7 @@ namespace ZenvoVo.UI.Services
                     {
                         var trimmed = line.Trim();
                         // Determine if it is a list item
-                        bool isListItem = trimmed.StartsWith("- ") || trimmed.StartsWith("* ");
+                        bool isListItem = (trimmed.StartsWith("- ") || trimmed.StartsWith("* ")) && !Regex.IsMatch(trimmed, @"^- \[[ xX]\]");
 
                         if (!isListItem && currentList != null)
                         {
