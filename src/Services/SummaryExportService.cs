@@ -44,7 +44,8 @@ namespace ZenvoVo.UI.Services
                     {
                         var trimmed = line.Trim();
                         // Determine if it is a list item
-                        bool isListItem = (trimmed.StartsWith("- ") || trimmed.StartsWith("* ")) && !Regex.IsMatch(trimmed, @"^- \[[ xX]\]");
+                        bool isCheckbox = trimmed.StartsWith("- [ ]") || trimmed.StartsWith("- [x]") || trimmed.StartsWith("- [X]");
+                        bool isListItem = (trimmed.StartsWith("- ") || trimmed.StartsWith("* ")) && !isCheckbox;
                         
                         // Consecutive bullet lines are collected into one list object. It is
                         // written out when the first non-bullet line arrives, so it lands before
@@ -73,7 +74,7 @@ namespace ZenvoVo.UI.Services
                             Paragraph p = document.InsertParagraph(trimmed.Substring(4));
                             p.Heading(HeadingType.Heading3);
                         }
-                        else if (trimmed.StartsWith("- [ ]") || trimmed.StartsWith("- [x]") || trimmed.StartsWith("- [X]"))
+                        else if (isCheckbox)
                         {
                             // In Word the checkbox keeps its raw "- [ ]" text, while the PDF
                             // export draws a box symbol instead.
@@ -196,7 +197,8 @@ namespace ZenvoVo.UI.Services
                     {
                         var trimmed = line.Trim();
                         // Determine if it is a list item
-                        bool isListItem = (trimmed.StartsWith("- ") || trimmed.StartsWith("* ")) && !Regex.IsMatch(trimmed, @"^- \[[ xX]\]");
+                        bool isCheckbox = trimmed.StartsWith("- [ ]") || trimmed.StartsWith("- [x]") || trimmed.StartsWith("- [X]");
+                        bool isListItem = (trimmed.StartsWith("- ") || trimmed.StartsWith("* ")) && !isCheckbox;
 
                         if (!isListItem && currentList != null)
                         {
@@ -219,7 +221,7 @@ namespace ZenvoVo.UI.Services
                             iTextSharp.text.Paragraph p = new iTextSharp.text.Paragraph(trimmed.Substring(4), fontH3) { SpacingBefore = 6f, SpacingAfter = 5f };
                             doc.Add(p);
                         }
-                        else if (trimmed.StartsWith("- [ ]") || trimmed.StartsWith("- [x]") || trimmed.StartsWith("- [X]"))
+                        else if (isCheckbox)
                         {
                             // Substring(5) drops "- [ ]" or "- [x]". Every checkbox is drawn as an
                             // empty box, so the checked state is lost in the PDF.
