@@ -52,14 +52,11 @@ namespace ZenvoVo.UI.Services
                         {
                             string json = File.ReadAllText(oldFile);
                             var record = serializer.Deserialize<HistoryRecord>(json);
-                            if (record != null)
-                            {
-                                // Rewrites the old record as a meta/data pair before the old file
-                                // is deleted; if this or the read throws, the old file stays and
-                                // is retried on the next listing.
-                                SaveRecord(record); // 保存为新格式
-                            }
-                            File.Delete(oldFile);
+                            // Rewrites the old record as a meta/data pair before the old file
+                            // is deleted; if the read throws or the record cannot be saved, the
+                            // old file stays and is retried on the next listing.
+                            if (record == null || SaveRecord(record)) // 保存为新格式
+                                File.Delete(oldFile);
                         }
                         catch { /* 忽略迁移失败的文件 */ }
                     }
@@ -163,10 +160,10 @@ namespace ZenvoVo.UI.Services
         /// <summary>
         /// 保存历史记录
         /// </summary>
-        public static void SaveRecord(HistoryRecord record)
+        public static bool SaveRecord(HistoryRecord record)
         {
             if (record == null || string.IsNullOrEmpty(record.Mode) || string.IsNullOrEmpty(record.Id))
-                return;
+                return false;
 
             try
             {
@@ -204,10 +201,12 @@ namespace ZenvoVo.UI.Services
                 {
                     ActionLogger.Log("Create", "History", $"ID: {record.Id}, Mode: {record.Mode}, Title: {record.Title}");
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 Trace.WriteLine($"保存历史记录失败 ({record.Id}): {ex.Message}");
+                return false;
             }
         }
 

@@ -98,9 +98,9 @@ namespace ZenvoVo.UI.Services
                     startTime = File.GetCreationTime(csvPath);
                 }
 
-                // Seconds are always zero from a parsed name, so two CSVs from the same minute
-                // produce the same Id and the later one overwrites the earlier record.
-                string id = startTime.ToString("yyyyMMdd_HHmmss") + "_v1";
+                // The file name is unique in the folder, so two CSVs from the same minute still
+                // get distinct Ids.
+                string id = filename + "_v1";
                 
                 var record = new HistoryRecord
                 {
@@ -155,7 +155,7 @@ namespace ZenvoVo.UI.Services
                     string id = item.Attribute("MeetID")?.Value;
                     string name = item.Element("name")?.Value;
                     string csvFile = item.Element("contenname")?.Value;
-                    string audioFile = item.Element("contenvoice")?.Value;
+                    string audioFile = item.Element("contenvoice")?.Value ?? "";
                     string createtime = item.Element("createtime")?.Value;
 
                     // Items without a transcript file name are skipped entirely, including their
@@ -247,10 +247,10 @@ namespace ZenvoVo.UI.Services
                     // Lines that don't split into at least origin and result are dropped.
                     if (parts.Length >= 2)
                     {
-                        // Only the leading quote is trimmed from the origin; the result needs no
-                        // trimming because the separator consumed its surrounding quotes.
+                        // Only the leading quote is trimmed from the origin. The separator consumed
+                        // the result's quotes, except a closing one when it is the last field.
                         string origin = parts[0].TrimStart('\"');
-                        string result = parts[1];
+                        string result = parts.Length == 2 ? parts[1].TrimEnd('\"') : parts[1];
                         string typeStr = "mic"; // Default to mic
                         
                         if (parts.Length >= 3)

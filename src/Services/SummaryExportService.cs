@@ -223,10 +223,10 @@ namespace ZenvoVo.UI.Services
                         }
                         else if (isCheckbox)
                         {
-                            // Substring(5) drops "- [ ]" or "- [x]". Every checkbox is drawn as an
-                            // empty box, so the checked state is lost in the PDF.
+                            // Substring(5) drops "- [ ]" or "- [x]". A checked item is drawn as a
+                            // checked box, an open one as an empty box.
                             string cbText = trimmed.Substring(5).Trim();
-                            iTextSharp.text.Paragraph p = new iTextSharp.text.Paragraph("☐ " + cbText, fontNormal) { IndentationLeft = 15f };
+                            iTextSharp.text.Paragraph p = new iTextSharp.text.Paragraph((trimmed[3] == ' ' ? "☐ " : "☑ ") + cbText, fontNormal) { IndentationLeft = 15f };
                             doc.Add(p);
                         }
                         else if (isListItem)

@@ -74,10 +74,15 @@ namespace ZenvoVo.UI.Tests
                 var rec = Record("ListenTran", "old1");
                 rec.Messages = null;
                 File.WriteAllText(old, new JavaScriptSerializer().Serialize(rec));
+                // 缺 Id 的旧记录存不成新格式：旧文件保留，不丢数据
+                string noId = Path.Combine(modeDir, "noid.json");
+                rec.Id = null;
+                File.WriteAllText(noId, new JavaScriptSerializer().Serialize(rec));
 
                 var item = Assert.Single(await HistoryService.GetHistoryListAsync("ListenTran"));
                 Assert.Equal("old1", item.Id);
                 Assert.False(File.Exists(old));
+                Assert.True(File.Exists(noId));
                 Assert.True(File.Exists(Path.Combine(modeDir, "old1_meta.json")));
                 Assert.Equal("T-old1", (await HistoryService.LoadRecordDetailsAsync("ListenTran", "old1")).Title);
             }

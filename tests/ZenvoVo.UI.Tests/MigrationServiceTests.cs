@@ -22,7 +22,7 @@ namespace ZenvoVo.UI.Tests
         private static void WriteMeet(string old, string oldMode, string dataId, string meetId, string name, string csv, string wav)
         {
             string xml = $"<Root><Data DataID=\"{dataId}\"><ItemMeet MeetID=\"{meetId}\"><name>{name}</name><contenname>{csv}</contenname>" +
-                $"<contenvoice>{wav}</contenvoice><createtime>2020_03_05_14_30</createtime></ItemMeet></Data></Root>";
+                (wav == null ? "" : $"<contenvoice>{wav}</contenvoice>") + "<createtime>2020_03_05_14_30</createtime></ItemMeet></Data></Root>";
             Write(Path.Combine(old, "VoiceManage", oldMode, "MeetManage.xml"), xml);
             Write(old + @"\VoiceManage\" + oldMode + @"\MeetManage.xml", xml);
         }
@@ -46,13 +46,17 @@ namespace ZenvoVo.UI.Tests
                     WriteMeet(old, "AVideoMode", "6", "3", "电影", "b.csv", "b.wav");
                     Write(Path.Combine(old, "fileData", "AVideoMsg", "b.csv"), "\"line\",\"台词\",\"local\"\n");
                     Write(Path.Combine(old, "fileData", "voice", "b.wav"), "RIFF-b");
-                    // V1：history/yyyy_MM_dd_HH_mm_*.csv
+                    // ListenTranMode：没有 contenvoice 元素的条目照样迁移，只是没有音频
+                    WriteMeet(old, "ListenTranMode", "7", "9", "听力", "c.csv", null);
+                    Write(Path.Combine(old, "fileData", "ListenTranMsg", "c.csv"), "\"hi\",\"你好\",\"mic\"\n");
+                    // V1：history/yyyy_MM_dd_HH_mm_*.csv，同一分钟的两个文件各成一条记录
                     Write(Path.Combine(old, "history", "2021_06_01_09_15_call.csv"), "\"v1\",\"版本一\",\"mic\"\n");
+                    Write(Path.Combine(old, "history", "2021_06_01_09_15_next.csv"), "\"v2\",\"版本二\",\"mic\"\n");
 
                     MigrationService.MigrateOldData();
 
                     var calls = await HistoryService.GetHistoryListAsync("CallMeeting");
-                    Assert.Equal(new[] { "20200305_143000_17", "20210601_091500_v1" }, calls.Select(r => r.Id).OrderBy(i => i));
+                    Assert.Equal(new[] { "20200305_143000_17", "2021_06_01_09_15_call_v1", "2021_06_01_09_15_next_v1" }, calls.Select(r => r.Id).OrderBy(i => i, StringComparer.Ordinal));
                     var call = await HistoryService.LoadRecordDetailsAsync("CallMeeting", "20200305_143000_17");
                     Assert.Equal("会议A", call.Title);
                     Assert.Equal(new[] { "hello", "thanks" }, call.Messages.Select(m => m.TranslatedText));
@@ -64,7 +68,11 @@ namespace ZenvoVo.UI.Tests
                     Assert.Equal("台词", Assert.Single(movie.Messages).TranslatedText);
                     Assert.Equal("RIFF-b", File.ReadAllText(movie.AudioFilePath));
 
-                    var v1 = await HistoryService.LoadRecordDetailsAsync("CallMeeting", "20210601_091500_v1");
+                    var listen = await HistoryService.LoadRecordDetailsAsync("ListenTran", "20200305_143000_9");
+                    Assert.Equal("你好", Assert.Single(listen.Messages).TranslatedText);
+                    Assert.Null(listen.AudioFilePath);
+
+                    var v1 = await HistoryService.LoadRecordDetailsAsync("CallMeeting", "2021_06_01_09_15_call_v1");
                     Assert.Equal("版本一", Assert.Single(v1.Messages).TranslatedText);
 
                     var sum = Assert.Single(await SummaryService.GetSummaryListAsync());
@@ -73,12 +81,12 @@ namespace ZenvoVo.UI.Tests
                     Assert.Equal(new[] { "20200305_143000_17" }, sum.SourceRecordIds);
 
                     // 第二次运行：标志文件阻止重复迁移，用户删除的记录不会回来
-                    HistoryService.DeleteRecord("CallMeeting", "20210601_091500_v1");
+                    HistoryService.DeleteRecord("CallMeeting", "2021_06_01_09_15_call_v1");
                     SummaryService.DeleteSummary("20200305_143000_17");
                     HistoryService.DeleteRecord("MovieTranslation", "20200305_143000_3");
                     MigrationService.MigrateOldData();
 
-                    Assert.Single(await HistoryService.GetHistoryListAsync("CallMeeting"));
+                    Assert.Equal(2, (await HistoryService.GetHistoryListAsync("CallMeeting")).Count);
                     Assert.Empty(await HistoryService.GetHistoryListAsync("MovieTranslation"));
                     Assert.Empty(await SummaryService.GetSummaryListAsync());
                 }
