@@ -148,17 +148,16 @@ namespace ZenvoVo.UI.Models
                     // 1*7+1 = 8 days after the base. The range is 0 to 675 weeks.
                     DateTime actualRealMondayOfCycle = baseMonday.AddDays(totalWeeksAnchored * 7).AddDays(1);
                     
-                    // Step 3.2: Year comes from the Monday; shift into mid-week to determine the week number
-                    int yearVal = actualRealMondayOfCycle.Year;
+                    // Step 3.2: Shift into mid-week to determine the year and the week number
                     DayOfWeek actualDow = actualRealMondayOfCycle.DayOfWeek;
                     // If the computed day is Monday to Wednesday, it moves forward three days. The
-                    // week-of-year lookup then reads a mid-week day, so the week number stays
-                    // stable around year boundaries. The year was already taken from the unshifted
-                    // day.
+                    // year and the week-of-year lookup then read the same mid-week day, so both
+                    // stay right around year boundaries.
                     if (actualDow >= DayOfWeek.Monday && actualDow <= DayOfWeek.Wednesday)
                     {
                         actualRealMondayOfCycle = actualRealMondayOfCycle.AddDays(3);
                     }
+                    int yearVal = actualRealMondayOfCycle.Year;
                     
                     // The first week of the year is the one holding at least four days, and weeks
                     // start on Monday. The result is 1 to 53.

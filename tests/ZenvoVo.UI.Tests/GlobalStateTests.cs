@@ -11,6 +11,7 @@ namespace ZenvoVo.UI.Tests
         [Theory]
         [InlineData("  sn:gtbfdk260042x\0", "TZ2204310042")]   // 完整序列号（前缀前后有杂字符）
         [InlineData("GTBFDK000042", "TP2204310042")]           // 城市码越界 → P
+        [InlineData("GTBFJH000042", "TP2501310042")]           // JH = 241 周：周一 2024-12-30，周四 2025-01-02 → 25 年第 1 周
         [InlineData(" abc123\0", "ABC123")]                    // 无前缀：清理后的大写文本
         [InlineData(" gtbfdk26 ", "GTBFDK26")]                 // 前缀后不足 12 位
         [InlineData(" gtbf1k260042 ", " gtbf1k260042 ")]       // 周码非字母：原样返回
