@@ -759,7 +759,7 @@ namespace ZenvoVo.UI.Views
             {
                 System.Windows.Application.Current.Dispatcher.InvokeAsync(() => 
                 {
-                    ToggleTranslation_Click(this, null);
+                    ToggleTranslation_Click(null, null);
                 });
             }
         }
@@ -767,9 +767,9 @@ namespace ZenvoVo.UI.Views
         private async void ToggleTranslation_Click(object sender, RoutedEventArgs e)
         {
             Button toggleBtn = sender as Button;
+            bool newRunState = !GlobalState.IsTranslating;
             try
             {
-                bool newRunState = !GlobalState.IsTranslating;
                 // ForceStop calls this method with both arguments null. That combination always
                 // means stop, even if the state flag reads otherwise.
                 if (sender == null && e == null) newRunState = false;
@@ -871,8 +871,8 @@ namespace ZenvoVo.UI.Views
                         return StartAudioEngine(100);
                     });
 
-                    // If the engine fails to start, the timer and icon are reset and the flag is
-                    // cleared. The recording started above is left as is.
+                    // If the engine fails to start, the recording started above is stopped, the
+                    // timer and icon are reset and the flag is cleared.
                     if (engineOk)
                     {
                         GlobalState.IsTranslating = true;
@@ -882,6 +882,7 @@ namespace ZenvoVo.UI.Views
                     }
                     else
                     {
+                        await Task.Run(() => PocNative_StopRecord());
                         _sessionTimer.Stop();
                         ToggleBtnImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/Icons/translate_btn.png"));
                         var alertWin = new AlertDialogWindow("提示", "驱动未加载，请重新拔插设备！", "确定")
@@ -912,6 +913,13 @@ namespace ZenvoVo.UI.Views
             }
             catch (Exception ex)
             {
+                // A start that throws is undone like a start that fails, so nothing looks live.
+                if (newRunState)
+                {
+                    _sessionTimer.Stop();
+                    ToggleBtnImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/Icons/translate_btn.png"));
+                    GlobalState.IsTranslating = false;
+                }
                 MessageBox.Show(string.Format(LanguageService.GetString("Msg_EngineFailed"), ex.Message), LanguageService.GetString("Msg_ErrorTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally

@@ -416,12 +416,12 @@ namespace ZenvoVo.UI.Views
             }
         }
 
-        private void UpdateTimeText()
+        private void UpdateTimeText(TimeSpan? position = null)
         {
             // Hours are shown for both times only when the total length is at least one hour, so
             // current and total always use the same format.
             bool showHours = _mediaPlayer.NaturalDuration.HasTimeSpan && _mediaPlayer.NaturalDuration.TimeSpan.TotalHours >= 1;
-            string current = FormatTimeSpan(_mediaPlayer.Position, showHours);
+            string current = FormatTimeSpan(position ?? _mediaPlayer.Position, showHours);
             string total = _mediaPlayer.NaturalDuration.HasTimeSpan
                 ? FormatTimeSpan(_mediaPlayer.NaturalDuration.TimeSpan, showHours)
                 : "00:00";
@@ -1134,7 +1134,8 @@ namespace ZenvoVo.UI.Views
         {
             if (_isDraggingSlider)
             {
-                UpdateTimeText();
+                // While dragging, the label follows the thumb, not the player.
+                UpdateTimeText(TimeSpan.FromSeconds(e.NewValue));
             }
         }
     }

@@ -500,11 +500,12 @@ public static extern void StopAudioEngine();
 
             try
             {
-                string micGender = _currentSettings.SpeakerVoiceGender == "Female" ? "female" :
-                                   (_currentSettings.SpeakerVoiceGender == "my" ? "my" : "male");
-                // The same gender and speed are sent for device 0 (input) and device 1 (output).
+                string micGender = _currentSettings.MicVoiceGender == "Female" ? "female" :
+                                   (_currentSettings.MicVoiceGender == "my" ? "my" : "male");
+                string spkGender = _currentSettings.SpeakerVoiceGender == "Female" ? "female" : "male";
+                // Each device gets its own voice; the speed is shared.
                 PocNative_SetTTSGender(micGender, 0); // 输入声设备 0
-                PocNative_SetTTSGender(micGender, 1); // 输出声设备 1
+                PocNative_SetTTSGender(spkGender, 1); // 输出声设备 1
                 PocNative_SetTTSSpeed((float)_currentSettings.TranslationSpeed);
 
                 // 未在翻译时关闭 TTS 并恢复全部音频路由
@@ -737,7 +738,7 @@ public static extern void StopAudioEngine();
             {
                 Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    ToggleTranslation_Click(this, null);
+                    ToggleTranslation_Click(null, null);
                 });
             }
         }
@@ -752,10 +753,10 @@ public static extern void StopAudioEngine();
             if (_isProcessingToggle) return;
             _isProcessingToggle = true;
             var toggleBtn = sender as Button;
+            bool isStarting = !GlobalState.IsTranslating;
 
             try
             {
-                bool isStarting = !GlobalState.IsTranslating;
 
                 // ForceStop passes null for both arguments, which always means stop, whatever the
                 // current state.
@@ -868,6 +869,7 @@ public static extern void StopAudioEngine();
                     }
                     else
                     {
+                        await Task.Run(() => PocNative_StopRecord());
                         _sessionTimer.Stop();
                         _waveformTimer.Stop();
                         ToggleBtnImage.Source = new BitmapImage(new Uri("pack://application:,,,/Assets/Icons/translate_btn.png"));
@@ -907,6 +909,14 @@ public static extern void StopAudioEngine();
             }
             catch (Exception ex)
             {
+                // A start that throws is undone like a start that fails, so nothing looks live.
+                if (isStarting)
+                {
+                    _sessionTimer.Stop();
+                    _waveformTimer.Stop();
+                    ToggleBtnImage.Source = new BitmapImage(new Uri("pack://application:,,,/Assets/Icons/translate_btn.png"));
+                    GlobalState.IsTranslating = false;
+                }
                 MessageBox.Show(string.Format(ZenvoVo.UI.Services.LanguageService.GetString("Msg_EngineFailed"), ex.Message), ZenvoVo.UI.Services.LanguageService.GetString("Msg_ErrorTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally

@@ -702,7 +702,7 @@ namespace ZenvoVo.UI.Views
             {
                 Application.Current.Dispatcher.InvokeAsync(() => 
                 {
-                    ToggleTranslation_Click(this, null);
+                    ToggleTranslation_Click(null, null);
                 });
             }
         }
@@ -715,10 +715,10 @@ namespace ZenvoVo.UI.Views
             _isProcessingToggle = true;
 
             var toggleBtn = sender as Button;
+            // 这是一个状态切换：没开 -> 开；已开 -> 关
+            bool targetState = !GlobalState.IsTranslating;
             try
             {
-                // 这是一个状态切换：没开 -> 开；已开 -> 关
-                bool targetState = !GlobalState.IsTranslating;
                 // 当我们在后台调用清理逻辑时，假装目标是 false
                 if (sender == null && e == null) targetState = false;
                 
@@ -825,6 +825,7 @@ namespace ZenvoVo.UI.Views
                     else
                     {
                         // 失败，退回状态
+                        await System.Threading.Tasks.Task.Run(() => PocNative_StopRecord());
                         _sessionTimer.Stop();
                         ToggleBtnImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/Icons/translate_btn.png"));
                         var win = new AlertDialogWindow("提示", "驱动未加载，请重新拔插设备！", "确定") { Owner = Window.GetWindow(this) };
@@ -858,6 +859,13 @@ namespace ZenvoVo.UI.Views
             }
             catch (Exception ex)
             {
+                // A start that throws is undone like a start that fails, so nothing looks live.
+                if (targetState)
+                {
+                    _sessionTimer!.Stop();
+                    ToggleBtnImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/Icons/translate_btn.png"));
+                    GlobalState.IsTranslating = false;
+                }
                 MessageBox.Show(string.Format(LanguageService.GetString("Msg_EngineFailed"), ex.Message), LanguageService.GetString("Msg_ErrorTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally

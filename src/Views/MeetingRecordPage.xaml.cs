@@ -604,7 +604,7 @@ namespace ZenvoVo.UI.Views
                 // sender and args select the stop path.
                 Application.Current.Dispatcher.InvokeAsync(() =>
                 {
-                    ToggleTranslation_Click(this, null);
+                    ToggleTranslation_Click(null, null);
                 });
             }
         }
@@ -616,9 +616,9 @@ namespace ZenvoVo.UI.Views
             if (_isProcessingToggle) return;
             _isProcessingToggle = true;
             Button toggleBtn = sender as Button;
+            bool willStart = !GlobalState.IsTranslating;
             try
             {
-                bool willStart = !GlobalState.IsTranslating;
                 // ForceStop passes null for both arguments, which forces the stop branch even if
                 // IsTranslating has changed since ForceStop checked it.
                 if (sender == null && e == null) willStart = false;
@@ -704,6 +704,7 @@ namespace ZenvoVo.UI.Views
                     }
                     else
                     {
+                        await Task.Run(() => PocNative_StopRecord());
                         _sessionTimer.Stop();
                         _waveformTimer.Stop();
                         ToggleBtnImage.Source = new BitmapImage(new Uri("pack://application:,,,/Assets/Icons/translate_btn.png"));
@@ -733,6 +734,14 @@ namespace ZenvoVo.UI.Views
             }
             catch (Exception ex)
             {
+                // A start that throws is undone like a start that fails, so nothing looks live.
+                if (willStart)
+                {
+                    _sessionTimer.Stop();
+                    _waveformTimer.Stop();
+                    ToggleBtnImage.Source = new BitmapImage(new Uri("pack://application:,,,/Assets/Icons/translate_btn.png"));
+                    GlobalState.IsTranslating = false;
+                }
                 MessageBox.Show(string.Format(LanguageService.GetString("Msg_EngineFailed"), ex.Message), LanguageService.GetString("Msg_ErrorTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally

@@ -665,7 +665,7 @@ namespace ZenvoVo.UI.Views
         {
             if (GlobalState.IsTranslating)
             {
-                Application.Current.Dispatcher.InvokeAsync(() => { ToggleTranslation_Click(this, null); });
+                Application.Current.Dispatcher.InvokeAsync(() => { ToggleTranslation_Click(null, null); });
             }
         }
 
@@ -677,9 +677,9 @@ namespace ZenvoVo.UI.Views
             _isProcessingToggle = true;
 
             Button toggleBtn = sender as Button;
+            bool shouldStart = !GlobalState.IsTranslating;
             try
             {
-                bool shouldStart = !GlobalState.IsTranslating;
 
                 // If triggered internally (sender is null and e is null), force stop.
                 if (sender == null && e == null)
@@ -790,6 +790,7 @@ namespace ZenvoVo.UI.Views
                     }
                     else
                     {
+                        await Task.Run(() => PocNative_StopRecord());
                         _sessionTimer.Stop();
                         _waveformTimer.Stop();
                         // Revert image to translate_btn.png
@@ -820,6 +821,14 @@ namespace ZenvoVo.UI.Views
             }
             catch (Exception ex)
             {
+                // A start that throws is undone like a start that fails, so nothing looks live.
+                if (shouldStart)
+                {
+                    _sessionTimer.Stop();
+                    _waveformTimer.Stop();
+                    ToggleBtnImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/Assets/Icons/translate_btn.png"));
+                    GlobalState.IsTranslating = false;
+                }
                 MessageBox.Show(string.Format(LanguageService.GetString("Msg_EngineFailed"), ex.Message), LanguageService.GetString("Msg_ErrorTitle"), MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally

@@ -115,18 +115,18 @@ namespace ZenvoVo.UI.Views
                         }
                     }
                 }
-
-                // The two built-in options are used when the JSON is empty or lists nothing. An
-                // exception skips this step and leaves the list as it was.
-                if (_languageOptions.Count == 0)
-                {
-                    _languageOptions.Add(new LanguageOption { Code = "zh-CN", Name = LanguageService.GetString("Lang_Chinese") });
-                    _languageOptions.Add(new LanguageOption { Code = "en-US", Name = LanguageService.GetString("Lang_English") });
-                }
             }
             catch (Exception ex)
             {
                 System.Diagnostics.Trace.WriteLine($"加载语种列表失败: {ex.Message}");
+            }
+
+            // The two built-in options are used when the JSON is empty, lists nothing or cannot
+            // be read.
+            if (_languageOptions.Count == 0)
+            {
+                _languageOptions.Add(new LanguageOption { Code = "zh-CN", Name = LanguageService.GetString("Lang_Chinese") });
+                _languageOptions.Add(new LanguageOption { Code = "en-US", Name = LanguageService.GetString("Lang_English") });
             }
         }
 
@@ -174,6 +174,9 @@ namespace ZenvoVo.UI.Views
                 return;
             }
 
+            // The button is disabled while the quota is checked, so a second click cannot start a
+            // second run; after that the collapsed content grid keeps it out of reach.
+            BtnGenerate.IsEnabled = false;
             try
             {
                 // Quota is checked before the UI switches to loading, so an early return needs no
@@ -190,6 +193,10 @@ namespace ZenvoVo.UI.Views
             {
                 System.Windows.MessageBox.Show(apiEx.Message, LanguageService.GetString("Msg_ErrorTitle"), System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
                 return;
+            }
+            finally
+            {
+                BtnGenerate.IsEnabled = true;
             }
 
             // The summary is always built from the original text, and InputLanguage is recorded as

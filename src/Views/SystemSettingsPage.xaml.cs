@@ -492,9 +492,11 @@ public partial class SystemSettingsPage : UserControl
                 MessageBox.Show(LanguageService.GetString("Msg_Fw_Upgrade_Success") ?? "固件已成功发送至设备，请耐心等待设备指示灯提示升级完成！", LanguageService.GetString("Msg_Fw_Upgrade_Success_Title") ?? "升级成功", MessageBoxButton.OK, MessageBoxImage.Information);
 
                 // 升级包发送成功后，从临时文件夹自动删除缓存固件文件
+                // (a null sender is the automatic flow, whose file is a temp download; a file the
+                // user chose is kept)
                 try
                 {
-                    if (!string.IsNullOrEmpty(filePath) && File.Exists(filePath))
+                    if (sender == null && !string.IsNullOrEmpty(filePath) && File.Exists(filePath))
                     {
                         File.Delete(filePath);
                         System.Diagnostics.Trace.WriteLine("[SystemSettingsPage] Successfully deleted the downloaded OTA firmware file after upgrade success: " + filePath);
@@ -552,6 +554,8 @@ public partial class SystemSettingsPage : UserControl
 
     private async void EarphoneUpgradeBtn_Click(object sender, RoutedEventArgs e)
     {
+        // One upgrade flow at a time: a second click or a watchdog retry during a flow is dropped.
+        if (_isUpgrading) return;
         try
         {
             var radio = InTheHand.Net.Bluetooth.BluetoothRadio.Default;
@@ -752,10 +756,14 @@ public partial class SystemSettingsPage : UserControl
                         }
                         else
                         {
+                            // The download lands under a .part name first, so an interrupted one is
+                            // never taken for a complete file above.
                             using (var webClient = new System.Net.WebClient())
                             {
-                                await webClient.DownloadFileTaskAsync(new Uri(downloadLink), tempFilePath);
+                                await webClient.DownloadFileTaskAsync(new Uri(downloadLink), tempFilePath + ".part");
                             }
+                            System.IO.File.Delete(tempFilePath);
+                            System.IO.File.Move(tempFilePath + ".part", tempFilePath);
                         }
 
                         FirmwarePathBox.Text = tempFilePath;
@@ -804,14 +812,15 @@ public partial class SystemSettingsPage : UserControl
         }
         finally
         {
+            // A chained transfer owns the flag and the controls until its own finally.
             if (!chained)
             {
                 _isUpgrading = false;
+                ScanBtBtn.IsEnabled = true;
+                ChooseFileBtn.IsEnabled = true;
+                StartUpgradeBtn.IsEnabled = true;
+                BtDevicesComboBox.IsEnabled = true;
             }
-            ScanBtBtn.IsEnabled = true;
-            ChooseFileBtn.IsEnabled = true;
-            StartUpgradeBtn.IsEnabled = true;
-            BtDevicesComboBox.IsEnabled = true;
         }
     }
 
@@ -867,7 +876,7 @@ public partial class SystemSettingsPage : UserControl
 
     private async void CheckRecoveryModeAsync()
     {
-        if (_isCheckingRecovery) return;
+        if (_isCheckingRecovery || _isUpgrading) return;
         if ((DateTime.Now - _lastRecoveryCheckTime).TotalSeconds < 15) return;
         _isCheckingRecovery = true;
         _lastRecoveryCheckTime = DateTime.Now;
@@ -1010,10 +1019,14 @@ public partial class SystemSettingsPage : UserControl
                         }
                         else
                         {
+                            // The download lands under a .part name first, so an interrupted one is
+                            // never taken for a complete file above.
                             using (var webClient = new System.Net.WebClient())
                             {
-                                await webClient.DownloadFileTaskAsync(new Uri(downloadLink), tempFilePath);
+                                await webClient.DownloadFileTaskAsync(new Uri(downloadLink), tempFilePath + ".part");
                             }
+                            System.IO.File.Delete(tempFilePath);
+                            System.IO.File.Move(tempFilePath + ".part", tempFilePath);
                         }
 
                         FirmwarePathBox.Text = tempFilePath;
@@ -1029,6 +1042,7 @@ public partial class SystemSettingsPage : UserControl
                         UpgradeStatusText.Text = LanguageService.GetString("State_Fw_Preparing") ?? "固件包下载完成，正在开启恢复固件传输...";
                         await Task.Delay(1000);
 
+                        chained = true;
                         StartUpgradeBtn_Click(null, null);
                     }
                     else
@@ -1057,14 +1071,15 @@ public partial class SystemSettingsPage : UserControl
         }
         finally
         {
+            // A chained transfer owns the flag and the controls until its own finally.
             if (!chained)
             {
                 _isUpgrading = false;
+                ScanBtBtn.IsEnabled = true;
+                ChooseFileBtn.IsEnabled = true;
+                StartUpgradeBtn.IsEnabled = true;
+                BtDevicesComboBox.IsEnabled = true;
             }
-            ScanBtBtn.IsEnabled = true;
-            ChooseFileBtn.IsEnabled = true;
-            StartUpgradeBtn.IsEnabled = true;
-            BtDevicesComboBox.IsEnabled = true;
         }
     }
 
