@@ -757,7 +757,6 @@ public static extern void StopAudioEngine();
 
             try
             {
-
                 // ForceStop passes null for both arguments, which always means stop, whatever the
                 // current state.
                 if (sender == null && e == null)
