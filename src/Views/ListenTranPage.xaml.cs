@@ -133,7 +133,7 @@ public static extern void StopAudioEngine();
                 SessionTimerText.Text = span.ToString(@"hh\:mm\:ss");
             };
 
-            // 波形定时器：修改为 50ms 达到更流畅连贯的波动
+            // 波形定时器：50ms 达到更流畅连贯的波动
             _waveformTimer = new DispatcherTimer();
             _waveformTimer.Interval = TimeSpan.FromMilliseconds(50);
             _waveformTimer.Tick += WaveformTimer_Tick;
@@ -786,7 +786,7 @@ public static extern void StopAudioEngine();
                         return;
                     }
 
-                    // 加上逻辑语言调换（对方语言在前，我方语言在后）
+                    // 语言调换（对方语言在前，我方语言在后）
                     if (MyLanguageCombo != null && OpponentLanguageCombo != null)
                     {
                         var myLang = MyLanguageCombo.SelectedValue as string;

@@ -16,10 +16,10 @@ namespace ZenvoVo.UI.Views
 {
     public partial class LiveStreamPage : UserControl
     {
-        // 1. 导入 DLL
+        // 导入 DLL
         private const string DllName = "PocNative.dll";
 
-        // [新增] 静态持有当前委托实例，防止被任何环境下的 GC 回收导致回调断开
+        // 静态持有当前委托实例，防止被任何环境下的 GC 回收导致回调断开
         private static OnTextCallback _textCallbackInstance;
         
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
@@ -34,7 +34,7 @@ namespace ZenvoVo.UI.Views
         public static extern void SendTextToTranslate(byte[] utf8TextBytes);
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern IntPtr PocNative_GetWatermarkInfo();
-        // [新增] 注册文本回调
+        // 注册文本回调
         // "OnTextCallback" 必须是 delegate
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate void OnTextCallback(int type, bool isFinal, [MarshalAs(UnmanagedType.LPWStr)] string text);
@@ -42,41 +42,41 @@ namespace ZenvoVo.UI.Views
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void RegisterTextCallback(OnTextCallback callback);
 
-        // [新增] 设置语言
+        // 设置语言
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void PocNative_SetLanguage([MarshalAs(UnmanagedType.LPStr)] string langFrom, [MarshalAs(UnmanagedType.LPStr)] string langTo);
 
-        // [新增] 控制TTS开关
+        // 控制TTS开关
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void PocNative_EnableTTS(bool enable);
 
-        // [新增] 动态设置声线
+        // 动态设置声线
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void PocNative_SetTTSGender([MarshalAs(UnmanagedType.LPStr)] string gender, int nDevType);
 
-        // [新增] 动态设置语速
+        // 动态设置语速
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void PocNative_SetTTSSpeed(float speed);
 
-        // [新增] 录音控制
+        // 录音控制
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern bool PocNative_StartRecord([MarshalAs(UnmanagedType.LPStr)] string filePath, int mode);
 
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void PocNative_StopRecord();
 
-        // [新增] 动态更新音频路由
+        // 动态更新音频路由
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void PocNative_UpdateAudioRouting(bool listenOppOriginal, bool listenOppTranslated, bool outputMyOriginal, bool outputMyTranslated);
 
-        // [新增] 获取可用语言
+        // 获取可用语言
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void PocNative_GetAvailableLanguages(byte[] outBuffer, int maxLen);
         
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern int PocNative_ScanAndGetDevType();
 
-        // [新增] 设置当前模式
+        // 设置当前模式
         [DllImport(DllName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void PocNative_SetCurrentMode(int mode);
 
@@ -525,7 +525,7 @@ namespace ZenvoVo.UI.Views
             }
         }
 
-        // 1. 接收文本回调
+        // 接收文本回调
         private void OnTextReceivedFromNative(int type, bool isFinal, string text)
         {
             // A null text is treated as empty so it can be traced and shown.
@@ -677,7 +677,7 @@ namespace ZenvoVo.UI.Views
                 var msg = new TranslationMessage { IsFromMe = true, OriginalText = text, IsFinal = false, IsManual = true };
                 Messages.Add(msg);
                 
-                // 核心修改：调用底层接口发送文本
+                // 调用底层接口发送文本
                 try
                 {
                     // A terminating zero is added because the native side receives only a byte

@@ -578,7 +578,7 @@ namespace ZenvoVo.UI.Views
                 // Scans up to four times, one second apart. Any non-zero result means the device
                 // is back or was never removed, and nothing is cleared. Only four zero scans,
                 // about four seconds in all, count as a removal.
-                for (int i = 0; i < 4; i++) // 缩短防抖扫描：4 秒，提升响应实时性
+                for (int i = 0; i < 4; i++) // 防抖扫描：4 秒
                 {
                     await Task.Delay(1000);
                     devType = PocNative_ScanAndGetDevType();
