@@ -76,7 +76,7 @@ namespace ZenvoVo.UI.Services
                 }
                 catch (Exception ex)
                 {
-                    Trace.WriteLine("[Summary] 鑾峰彇鎬荤粨鍒楄〃澶辫触: " + ex.Message);
+                    Trace.WriteLine("[Summary] 获取总结列表失败: " + ex.Message);
                 }
                 return list;
             });
@@ -108,7 +108,7 @@ namespace ZenvoVo.UI.Services
             }
             catch (Exception ex)
             {
-                Trace.WriteLine("[Summary] 淇濆瓨鎬荤粨澶辫触: " + ex.Message);
+                Trace.WriteLine("[Summary] 保存总结失败: " + ex.Message);
             }
         }
 

@@ -542,7 +542,7 @@ public static extern void StopAudioEngine();
                     SnTextBlock.Text = Marshal.PtrToStringAnsi(ptr);
                 }
             }
-            catch (Exception ex) { System.Diagnostics.Trace.WriteLine($"鑾峰彇姘村嵃澶辫触: {ex.Message}"); }
+            catch (Exception ex) { System.Diagnostics.Trace.WriteLine($"获取水印失败: {ex.Message}"); }
         }
 
         // 语言及翻译时下行监听
@@ -593,7 +593,7 @@ public static extern void StopAudioEngine();
                     }
                     UpdateWatermark();
                 }
-                catch (Exception ex) { System.Diagnostics.Trace.WriteLine($"璁剧疆璇\uE161█澶辫触: {ex.Message}"); }
+                catch (Exception ex) { System.Diagnostics.Trace.WriteLine($"设置语言失败: {ex.Message}"); }
             }
         }
 
