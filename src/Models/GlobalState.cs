@@ -142,27 +142,27 @@ namespace ZenvoVo.UI.Models
                     int totalWeeksAnchored = (val1 * 26) + val2;
                     
                     // Base date = 2020-05-17; the cycle's Monday is the day after
-                    DateTime baseMonday = new DateTime(2020, 5, 17);
+                    DateTime baseSunday = new DateTime(2020, 5, 17);
                     // Each two-letter code advances one week from the base day, and adding one day
                     // lands on the cycle's Monday. For example, "AB" gives 0*26+1 = 1 week, so
                     // 1*7+1 = 8 days after the base. The range is 0 to 675 weeks.
-                    DateTime actualRealMondayOfCycle = baseMonday.AddDays(totalWeeksAnchored * 7).AddDays(1);
+                    DateTime cycleDay = baseSunday.AddDays(totalWeeksAnchored * 7).AddDays(1);
                     
                     // Step 3.2: Shift into mid-week to determine the year and the week number
-                    DayOfWeek actualDow = actualRealMondayOfCycle.DayOfWeek;
+                    DayOfWeek actualDow = cycleDay.DayOfWeek;
                     // If the computed day is Monday to Wednesday, it moves forward three days. The
                     // year and the week-of-year lookup then read the same mid-week day, so both
                     // stay right around year boundaries.
                     if (actualDow >= DayOfWeek.Monday && actualDow <= DayOfWeek.Wednesday)
                     {
-                        actualRealMondayOfCycle = actualRealMondayOfCycle.AddDays(3);
+                        cycleDay = cycleDay.AddDays(3);
                     }
-                    int yearVal = actualRealMondayOfCycle.Year;
+                    int yearVal = cycleDay.Year;
                     
                     // The first week of the year is the one holding at least four days, and weeks
                     // start on Monday. The result is 1 to 53.
                     int weekNum = System.Globalization.CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(
-                        actualRealMondayOfCycle,
+                        cycleDay,
                         System.Globalization.CalendarWeekRule.FirstFourDayWeek,
                         DayOfWeek.Monday);
                     

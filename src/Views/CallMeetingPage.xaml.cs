@@ -641,15 +641,15 @@ namespace ZenvoVo.UI.Views
                 if (type == 10 || type == 11 || type == 20)
                 {
                     bool isManual = (type == 20);
-                    bool isF = (type == 10 || type == 20);
+                    bool isFromMe = (type == 10 || type == 20);
                     
-                    string speakerId = isF ? "speaker1" : "speaker2";
+                    string speakerId = isFromMe ? "speaker1" : "speaker2";
                     
                     // Takes the first message, in list order, of the same side and manual flag
                     // that has no translation yet. This pairs each translation with the oldest
                     // pending source. If no message matches, the translation is dropped and
                     // nothing is saved.
-                    var targetMsg = Messages.FirstOrDefault(m => m.IsFromMe == isF && m.IsManual == isManual && !m.IsFinal);
+                    var targetMsg = Messages.FirstOrDefault(m => m.IsFromMe == isFromMe && m.IsManual == isManual && !m.IsFinal);
                     if (targetMsg != null)
                     {
                         targetMsg.TranslatedText = text;

@@ -191,9 +191,9 @@ namespace ZenvoVo.UI.Views
         private void RenderTopText()
         {
             var displayText = _finalTopText;
-            foreach (var val in _intermediateTop.Values)
+            foreach (var draftLine in _intermediateTop.Values)
             {
-                displayText += val + "\n";
+                displayText += draftLine + "\n";
             }
             TopTextBlock.Text = displayText;
             TopScrollViewer.ScrollToBottom();
@@ -227,9 +227,9 @@ namespace ZenvoVo.UI.Views
         private void RenderBottomText()
         {
             var displayText = _finalBottomText;
-            foreach (var val in _intermediateBottom.Values)
+            foreach (var draftLine in _intermediateBottom.Values)
             {
-                displayText += val + "\n";
+                displayText += draftLine + "\n";
             }
             BottomTextBlock.Text = displayText;
             BottomScrollViewer.ScrollToBottom();

@@ -287,10 +287,10 @@ public static extern void StopAudioEngine();
                         {
                             // 匹配并融入多国语言字典，应对未知的动态加载语言
                             string key = "Lang_" + lang.Code.Replace("-", "");
-                            string val = ZenvoVo.UI.Services.LanguageService.GetString(key);
-                            if (val != key) // 如果字典内存在这个语言的翻译
+                            string translated = ZenvoVo.UI.Services.LanguageService.GetString(key);
+                            if (translated != key) // 如果字典内存在这个语言的翻译
                             {
-                                lang.Name = val;
+                                lang.Name = translated;
                             }
                             SupportedLanguages.Add(lang);
                         }

@@ -596,7 +596,7 @@ namespace ZenvoVo.UI.Views
                 // 包含手动翻译结果 & 主动翻译结果 Type 20
                 if (type == 10 || type == 11 || type == 20)
                 {
-                    bool isManualOk = (type == 20);
+                    bool isManual = (type == 20);
                     bool isFromMe = (type == 10 || type == 20);
                     string speakerStr = isFromMe ? "speaker1" : "speaker2";
 
@@ -608,7 +608,7 @@ namespace ZenvoVo.UI.Views
                     // with the same manual flag. A typed message (type 20) and a spoken one (type
                     // 10) from me therefore fill separate entries. Setting IsFinal below closes
                     // the message, so the next result moves on to the next pending one.
-                    var msg = Messages.FirstOrDefault(m => m.IsFromMe == isFromMe && m.IsManual == isManualOk && !m.IsFinal);
+                    var msg = Messages.FirstOrDefault(m => m.IsFromMe == isFromMe && m.IsManual == isManual && !m.IsFinal);
                     if (msg != null)
                     {
                         msg.TranslatedText = text;
@@ -872,10 +872,10 @@ namespace ZenvoVo.UI.Views
             {
                 if (toggleBtn != null) toggleBtn.IsEnabled = true;
                 
-                bool isTrans = GlobalState.IsTranslating;
-                MyLanguageCombo.IsEnabled = !isTrans;
-                OpponentLanguageCombo.IsEnabled = !isTrans;
-                if (this.FindName("MicGenderCombo") is ComboBox micCombo) micCombo.IsEnabled = !isTrans;
+                bool isTranslating = GlobalState.IsTranslating;
+                MyLanguageCombo.IsEnabled = !isTranslating;
+                OpponentLanguageCombo.IsEnabled = !isTranslating;
+                if (this.FindName("MicGenderCombo") is ComboBox micCombo) micCombo.IsEnabled = !isTranslating;
                 
                 _isProcessingToggle = false;
             }

@@ -417,23 +417,23 @@ namespace ZenvoVo.UI.Views
         private async void UpdateNativeLanguage()
         {
             if (MyLanguageCombo == null) return;
-            var my = MyLanguageCombo.SelectedValue as string;
+            var myLang = MyLanguageCombo.SelectedValue as string;
 
-            if (!string.IsNullOrEmpty(my))
+            if (!string.IsNullOrEmpty(myLang))
             {
                 // 持久化当前语言
                 if (_currentSettings != null && !_isLoadingSettings)
                 {
-                    _currentSettings.MyLanguage = my;
+                    _currentSettings.MyLanguage = myLang;
                     SettingsService.SaveSettings(_currentMode, _currentSettings);
                 }
 
                 try
                 {
-                    Trace.WriteLine($"[WPF] 设置会议记录语言: {my}");
+                    Trace.WriteLine($"[WPF] 设置会议记录语言: {myLang}");
                     // Source and target are the same code because this mode records only the
                     // original speech.
-                    PocNative_SetLanguage(my, my);
+                    PocNative_SetLanguage(myLang, myLang);
 
                     if (GlobalState.IsTranslating)
                     {
@@ -644,8 +644,8 @@ namespace ZenvoVo.UI.Views
 
                     if (MyLanguageCombo != null)
                     {
-                        var my = MyLanguageCombo.SelectedValue as string;
-                        if (!string.IsNullOrEmpty(my)) PocNative_SetLanguage(my, my);
+                        var myLang = MyLanguageCombo.SelectedValue as string;
+                        if (!string.IsNullOrEmpty(myLang)) PocNative_SetLanguage(myLang, myLang);
                     }
                 }
 

@@ -255,8 +255,8 @@ namespace ZenvoVo.UI.Views
                             // The localization key drops hyphens, so "zh-CN" looks up "Lang_zhCN".
                             // When the lookup returns the key itself, the native name is kept.
                             var key = "Lang_" + l.Code.Replace("-", "");
-                            var local = LanguageService.GetString(key);
-                            if (local != key) l.Name = local;
+                            var translated = LanguageService.GetString(key);
+                            if (translated != key) l.Name = translated;
                             SupportedLanguages.Add(l);
                         }
                     }
