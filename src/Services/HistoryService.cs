@@ -256,7 +256,7 @@ namespace ZenvoVo.UI.Services
             }
             catch (Exception ex)
             {
-                Trace.WriteLine($"删除历史记录失败 (" + mode + ", " + id + "): " + ex.Message);
+                Trace.WriteLine($"删除历史记录失败 ({mode}, {id}): {ex.Message}");
             }
         }
 

@@ -75,7 +75,7 @@ namespace ZenvoVo.UI.Views
         [DllImport("PocNative.dll", CallingConvention = CallingConvention.Cdecl, CharSet = CharSet.Ansi)]
         public static extern void PocNative_CheckUpdate(string updateUrl);
 
-        private static MainWindow.OnUpdateAvailableCallback _updateCallback;
+        private static OnUpdateAvailableCallback _updateCallback;
 
         private System.Windows.Forms.NotifyIcon _notifyIcon;
         private System.Uri _activeIconUri; // 当前应用的图标 URI
@@ -330,8 +330,7 @@ namespace ZenvoVo.UI.Views
                             {
                                 if (val.Equals("en-US", StringComparison.OrdinalIgnoreCase))
                                     ZenvoVo.UI.Services.LanguageService.SetLanguage("en-US");
-                                else if (val.Equals("zh-CN", StringComparison.OrdinalIgnoreCase) ||
-                                         val.Equals("zh-cn", StringComparison.OrdinalIgnoreCase))
+                                else if (val.Equals("zh-CN", StringComparison.OrdinalIgnoreCase))
                                     ZenvoVo.UI.Services.LanguageService.SetLanguage("zh-CN");
                             }
                         }

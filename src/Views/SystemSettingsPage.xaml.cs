@@ -431,7 +431,7 @@ public partial class SystemSettingsPage : UserControl
                     string speedText = "";
                     if (elapsed.TotalSeconds > 0.5 && sent > 0)
                     {
-                        double speedKB = (double)sent / 1024.0 / elapsed.TotalSeconds;
+                        double speedKB = sent / 1024.0 / elapsed.TotalSeconds;
                         double remainingSeconds = (total - sent) / 1024.0 / speedKB;
                         
                         string rate = "速率";
@@ -1090,7 +1090,7 @@ public partial class SystemSettingsPage : UserControl
             long delta = _currentSentBytesCount - _lastSentBytesCount;
             _lastSentBytesCount = _currentSentBytesCount;
 
-            double speedKB = (double)delta / 1024.0;
+            double speedKB = delta / 1024.0;
             if (_currentSentBytesCount > 0)
             {
                 System.Diagnostics.Trace.WriteLine($"[SpeedWatchdog] Instantaneous speed: {speedKB:F1} KB/s");
