@@ -680,7 +680,6 @@ namespace ZenvoVo.UI.Views
             bool shouldStart = !GlobalState.IsTranslating;
             try
             {
-
                 // If triggered internally (sender is null and e is null), force stop.
                 if (sender == null && e == null)
                 {
